@@ -10,7 +10,6 @@ using Renrelia.Hostpanel.Plugins.HetznerCloud.Domain;
 using Renrelia.Hostpanel.Plugins.HetznerCloud.Domain.Enums;
 using Renrelia.Hostpanel.Plugins.HetznerCloud.Infrastructure;
 using Renrelia.Hostpanel.Plugins.HetznerCloud.Infrastructure.Configuration;
-using Renrelia.Hostpanel.Plugins.HetznerCloud.Infrastructure.Http;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 

@@ -215,12 +215,12 @@ internal sealed class HetznerLifecycleOperations
 
         HetznerServerAccess.RequireSettled(server);
         // The mark is written only when none is stored. A retry after an interrupted power-off
-        // finds the server off, and that must not overwrite an earlier WasRunning with WasStopped.
+        // finds the server off, and that must not overwrite an earlier WasRunning with WasOff.
         if (mark == HetznerPlanChangeMark.None)
         {
             mark = server.Status is HetznerServerStatus.Running
                 ? HetznerPlanChangeMark.WasRunning
-                : HetznerPlanChangeMark.WasStopped;
+                : HetznerPlanChangeMark.WasOff;
             // The mark is stored before the power-off. If the call ends after the server is off, a
             // later call still knows it has to start it again.
             await _state.SetPlanChangeAsync(context.Service.ServiceId, mark, ct);

@@ -44,4 +44,10 @@ public sealed class HetznerResult<T>
     /// A refused answer, saying why.
     /// </summary>
     public static HetznerResult<T> Fail(HetznerFailure failure) => new(null!, failure);
+
+    /// <summary>A value stands for the accepted answer carrying it.</summary>
+    public static implicit operator HetznerResult<T>(T value) => Accept(value);
+
+    /// <summary>A failure stands for the refused answer.</summary>
+    public static implicit operator HetznerResult<T>(HetznerFailure failure) => Fail(failure);
 }

@@ -26,6 +26,9 @@ public sealed record HetznerResult
     /// <summary>A failed result.</summary>
     public static HetznerResult Fail(HetznerFailure failure) => new(failure);
 
+    /// <summary>A failure stands for the failed result.</summary>
+    public static implicit operator HetznerResult(HetznerFailure failure) => Fail(failure);
+
     /// <summary>
     /// The failure, or nothing on success.
     /// </summary>

@@ -17,11 +17,11 @@ internal sealed record HetznerCall(
 {
     /// <summary>A read.</summary>
     public static HetznerCall Get(
-        string operation, string path, IReadOnlyList<KeyValuePair<string, string>> query) =>
-        new(HttpMethod.Get, operation, path, query, null);
+        string operation, string path, IReadOnlyList<KeyValuePair<string, string>>? query = null) =>
+        new(HttpMethod.Get, operation, path, query ?? [], null);
 
     /// <summary>A request that changes something and carries a body.</summary>
-    public static HetznerCall Post(string operation, string path, object? body) =>
+    public static HetznerCall Post(string operation, string path, object? body = null) =>
         new(HttpMethod.Post, operation, path, [], body);
 
     /// <summary>A request that removes something.</summary>

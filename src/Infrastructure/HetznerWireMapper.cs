@@ -29,7 +29,7 @@ internal static class HetznerWireMapper
     /// Throws rather than returning null; A server without a positive id, a name or a named server
     /// type fails the whole page in ToServerPage.
     /// </summary>
-    public static HetznerServer ToServer(HetznerServerWire? wire)
+    public static HetznerServer ToServer(this HetznerServerWire? wire)
     {
         var type = wire?.ServerType;
 
@@ -107,13 +107,13 @@ internal static class HetznerWireMapper
             HetznerSizes.ToBytes(wire.ImageSize));
     }
 
-    public static HetznerConsole ToConsole(HetznerCommandReplyWire wire)
+    public static HetznerConsole ToConsole(this HetznerCommandReplyWire wire)
     {
         var console = HetznerConsole.From(wire.WebSocketAddress, wire.Password);
         return console ?? throw new HetznerApiException(HetznerApiProblem.InvalidAnswer, "the answer holds no usable console address");
     }
 
-    public static HetznerReadings ToReadings(HetznerMetricsReplyWire wire)
+    public static HetznerReadings ToReadings(this HetznerMetricsReplyWire wire)
     {
         // The newest sample is the last one Hetzner returns; Its value is a number written as text.
         var samples = wire.Metrics?.TimeSeries?.GetValueOrDefault("cpu")?.Values;
@@ -123,25 +123,25 @@ internal static class HetznerWireMapper
         return HetznerReadings.FromCpu(cpu);
     }
 
-    public static HetznerPage<HetznerServer> ToServerPage(HetznerServersWire wire)
+    public static HetznerPage<HetznerServer> ToServerPage(this HetznerServersWire wire)
     {
         var servers = (wire.Servers ?? []).Select(ToServer).ToList();
         return new HetznerPage<HetznerServer>(servers, wire.Meta?.Pagination?.NextPage, wire.Meta?.Pagination?.TotalEntries);
     }
 
-    public static HetznerPage<VirtualServerPlan> ToPlanPage(HetznerServerTypesWire wire, string location)
+    public static HetznerPage<VirtualServerPlan> ToPlanPage(this HetznerServerTypesWire wire, string location)
     {
         var plans = (wire.ServerTypes ?? []).Select(type => ToPlan(type, location)).OfType<VirtualServerPlan>().ToList();
         return new HetznerPage<VirtualServerPlan>(plans, wire.Meta?.Pagination?.NextPage, wire.Meta?.Pagination?.TotalEntries);
     }
 
-    public static HetznerPage<VirtualServerImage> ToImagePage(HetznerImagesWire wire)
+    public static HetznerPage<VirtualServerImage> ToImagePage(this HetznerImagesWire wire)
     {
         var images = (wire.Images ?? []).Select(ToImage).OfType<VirtualServerImage>().ToList();
         return new HetznerPage<VirtualServerImage>(images, wire.Meta?.Pagination?.NextPage, wire.Meta?.Pagination?.TotalEntries);
     }
 
-    public static HetznerPage<HetznerSnapshot> ToSnapshotPage(HetznerImagesWire wire)
+    public static HetznerPage<HetznerSnapshot> ToSnapshotPage(this HetznerImagesWire wire)
     {
         var snapshots = (wire.Images ?? []).Select(ToSnapshot).OfType<HetznerSnapshot>().ToList();
         return new HetznerPage<HetznerSnapshot>(snapshots, wire.Meta?.Pagination?.NextPage, wire.Meta?.Pagination?.TotalEntries);

@@ -37,7 +37,7 @@ while (Console.ReadLine() is { } line)
     {
         Console.WriteLine(words[0] switch
         {
-            "create" => Output.Show(Remember(await provider.CreateServerAsync(Create(words), ct))),
+            "create" => Output.Show(Remember(await provider.CreateServerAsync(Create(), ct))),
             "start" => Output.Show(await provider.StartServerAsync(new(server, Service()), ct)),
             "stop" => Output.Show(await provider.StopServerAsync(new(server, Service()), ct)),
             "reboot" => Output.Show(await provider.RebootServerAsync(new(server, Service()), ct)),
@@ -72,7 +72,7 @@ while (Console.ReadLine() is { } line)
     }
 
     // create SERVICE NAME PLAN IMAGE [OPTION=VALUE ...] [key SSH-PUBLIC-KEY ...]
-    VirtualServerCreateContext Create(string[] words)
+    VirtualServerCreateContext Create()
     {
         var key = Array.IndexOf(words, "key");
         var options = words[5..(key < 0 ? words.Length : key)].Select(option => option.Split('=', 2))

@@ -70,7 +70,8 @@ public sealed class HetznerCloudStandIn(string token, TimeProvider? time = null)
 
     private readonly TimeProvider _time = time ?? TimeProvider.System;
     private readonly object _gate = new();
-    private readonly Dictionary<long, (string Command, DateTimeOffset Due, Action Finish)> _running = [];
+    /// <summary>Every action by id; Finish is null once it has finished.</summary>
+    private readonly Dictionary<long, (string Command, DateTimeOffset Due, Action? Finish)> _actions = [];
     private long _lastServer;
     private long _lastImage = 100;
     private long _lastAction;
@@ -112,7 +113,7 @@ public sealed class HetznerCloudStandIn(string token, TimeProvider? time = null)
     private (int, JsonNode?) Route(string method, string[] path, NameValueCollection query, JsonNode? body)
     {
         var now = _time.GetUtcNow();
-        foreach (var id in _running.Where(pair => pair.Value.Due <= now).Select(pair => pair.Key).ToList())
+        foreach (var id in _actions.Where(pair => pair.Value.Finish is not null && pair.Value.Due <= now).Select(pair => pair.Key).ToList())
         {
             Finish(id);
         }
@@ -315,20 +316,21 @@ public sealed class HetznerCloudStandIn(string token, TimeProvider? time = null)
     private JsonNode Start(string command, Action finish)
     {
         var id = ++_lastAction;
-        _running.Add(id, (command, _time.GetUtcNow() + ActionDuration, finish));
+        _actions.Add(id, (command, _time.GetUtcNow() + ActionDuration, finish));
         return ActionJson(id, command, "running");
     }
 
     /// <summary>Ends a running action, as it reads once it has finished; null for an unknown id.</summary>
     private JsonNode? Finish(long id)
     {
-        if (_running.Remove(id, out var action))
+        if (!_actions.TryGetValue(id, out var action))
         {
-            action.Finish();
-            return ActionJson(id, action.Command, "success");
+            return null;
         }
 
-        return id <= _lastAction && id > 0 ? ActionJson(id, "", "success") : null;
+        action.Finish?.Invoke();
+        _actions[id] = action with { Finish = null };
+        return ActionJson(id, action.Command, "success");
     }
 
     private static JsonObject ActionJson(long id, string command, string status) =>

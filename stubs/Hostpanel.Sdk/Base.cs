@@ -5,13 +5,20 @@ using Microsoft.Extensions.Logging;
 
 namespace Hostpanel.Sdk.Base;
 
-/// <summary>What a provisioning plug-in derives from: its id, its settings and its logger.</summary>
-public abstract class ProvisioningProviderBase(string pluginId, IConfiguration configuration, ILogger logger)
+/// <summary>What a provisioning plug-in derives from: its settings and its logger.</summary>
+public abstract class ProvisioningProviderBase
 {
-    public string Id { get; } = pluginId;
+    private readonly IConfiguration _configuration;
 
-    protected ILogger Logger { get; } = logger;
+    /// <param name="pluginId">The id the panel files the plug-in under; this stand-in has no use for it.</param>
+    protected ProvisioningProviderBase(string pluginId, IConfiguration configuration, ILogger logger)
+    {
+        _configuration = configuration;
+        Logger = logger;
+    }
+
+    protected ILogger Logger { get; }
 
     /// <summary>The plug-in's setting under this key, or null when it has none.</summary>
-    protected string? GetConfig(string key) => configuration[key];
+    protected string? GetConfig(string key) => _configuration[key];
 }

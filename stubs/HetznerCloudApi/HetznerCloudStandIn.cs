@@ -164,7 +164,7 @@ public sealed class HetznerCloudStandIn(string token, TimeProvider? time = null)
             Type = type,
             DiskGb = type.DiskGb,
             Location = location,
-            Labels = body["labels"]?.AsObject().ToDictionary(pair => pair.Key, pair => (string)pair.Value!) ?? [],
+            Labels = LabelsOf(body),
             Image = image,
             RootPassword = Secret(),
             FirewallId = (long?)body["firewalls"]?[0]?["firewall"],
@@ -242,7 +242,7 @@ public sealed class HetznerCloudStandIn(string token, TimeProvider? time = null)
                 {
                     Id = ++_lastImage,
                     Description = (string?)body?["description"] ?? "",
-                    Labels = body?["labels"]?.AsObject().ToDictionary(pair => pair.Key, pair => (string)pair.Value!) ?? [],
+                    Labels = LabelsOf(body),
                     Status = "creating",
                     Created = _time.GetUtcNow(),
                     SizeGb = server.DiskGb,
@@ -405,6 +405,9 @@ public sealed class HetznerCloudStandIn(string token, TimeProvider? time = null)
         ["labels"] = Labels(snapshot.Labels),
         ["deprecated"] = null,
     };
+
+    private static Dictionary<string, string> LabelsOf(JsonNode? body) =>
+        body?["labels"]?.AsObject().ToDictionary(pair => pair.Key, pair => (string)pair.Value!) ?? [];
 
     private static JsonObject Labels(Dictionary<string, string> labels) =>
         new(labels.Select(pair => KeyValuePair.Create(pair.Key, (JsonNode?)pair.Value)));

@@ -214,9 +214,9 @@ internal sealed class HetznerLifecycleOperations
         }
 
         HetznerServerAccess.RequireSettled(server);
-        // The mark is written only when none is stored. A retry after an interrupted power-off
-        // finds the server off, and that must not overwrite an earlier WasRunning with WasOff.
-        if (mark == HetznerPlanChangeMark.None)
+        // The mark is written when none is stored or the server runs. A retry after an interrupted
+        // power-off finds the server off, and that must not overwrite an earlier WasRunning with WasOff.
+        if (mark == HetznerPlanChangeMark.None || server.Status is HetznerServerStatus.Running)
         {
             mark = server.Status is HetznerServerStatus.Running
                 ? HetznerPlanChangeMark.WasRunning
@@ -390,7 +390,7 @@ internal sealed class HetznerLifecycleOperations
         if (server.Status is HetznerServerStatus.Off)
         {
             return ValueResult<VirtualServerRootPassword, PanelRefusalReason>.Refused(
-                PanelRefusalReason.ConfigurationInvalid);
+                PanelRefusalReason.ServerMustBeRunning);
         }
 
         HetznerResult<HetznerRootPassword> reset = await api.ResetPasswordAsync(server.Id, ct);

@@ -116,6 +116,10 @@ public sealed class LifecycleJobTests
         Assert.Equal(ResultOutcome.Done, result.Outcome);
         Assert.Equal(server.RootPassword, result.Value!.Value);
         Assert.NotEqual("old", server.RootPassword);
+
+        var off = _panel.Seed(2, status: "off");
+        var refused = await _panel.Provider.ResetRootPasswordAsync(new(_panel.Connection, _panel.Service(off, 2)), default);
+        Assert.Equal(PanelRefusalReason.ServerMustBeRunning, refused.Reason);
     }
 }
 

@@ -158,6 +158,11 @@ public sealed class JobRuleTests
         Assert.Equal(ResultOutcome.Done, resumed.Outcome);
         Assert.Equal("running", moved.Status);
         Assert.Empty(_panel.Store.Values);
+
+        var started = _panel.Seed(3, type: "cx22");
+        _panel.Store.Values["plan-change:3"] = "was-off";
+        await _panel.Provider.ChangePlanAsync(new(_panel.Connection, _panel.Service(started, 3), new("cx32")), default);
+        Assert.Equal(("cx32", "running"), (started.Type.Name, started.Status));
     }
 
     [Fact]

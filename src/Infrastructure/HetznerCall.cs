@@ -3,7 +3,7 @@ using System.Net.Http;
 namespace Renrelia.Hostpanel.Plugins.HetznerCloud.Infrastructure;
 
 /// <summary>
-/// One request to the Hetzner Cloud API (HC1.2, HC11.1). It names the
+/// One request to the Hetzner Cloud API. It names the
 /// operation for fault naming; the plugin's secret and account are omitted
 /// from logging decisions by not being part of this record — everything
 /// this carries may be logged.

@@ -17,7 +17,7 @@ namespace Renrelia.Hostpanel.Plugins.HetznerCloud.Infrastructure;
 /// <summary>
 /// Runs one request as everything a request is: signed, time-bounded,
 /// size-capped and answer-checked — and translates every way it can fail
-/// into the plugin's one vocabulary (HC11.1, HC11.4). No business rule
+/// into the plugin's one vocabulary. No business rule
 /// lives here.
 /// </summary>
 internal sealed class HetznerSender
@@ -47,7 +47,7 @@ internal sealed class HetznerSender
     /// <summary>
     /// Runs a call whose answer is read and returns what that answer was. A
     /// foreign host, an unreadable or invalid answer, a timeout, an
-    /// unreachable platform or a refusal all answer instead (HC11.1, HC11.4).
+    /// unreachable platform or a refusal all answer instead.
     /// </summary>
     public async Task<HetznerResult<TWire>> SendAsync<TWire>(HetznerCall call, CancellationToken ct)
         where TWire : class
@@ -62,7 +62,7 @@ internal sealed class HetznerSender
 
     /// <summary>
     /// Runs a change to the platform whose confirmation is nothing the plugin
-    /// keeps: what matters is whether the platform refused it (HC11.1).
+    /// keeps: what matters is whether the platform refused it.
     /// </summary>
     public async Task<HetznerResult> SendWithoutAnswerAsync(HetznerCall call, CancellationToken ct)
     {
@@ -96,7 +96,7 @@ internal sealed class HetznerSender
             string text;
             try
             {
-                // The answer must come from exactly the API's own address (HC11.1).
+                // The answer must come from exactly the API's own address.
                 PluginHttp.EnsureFinalHost(answer, _endpoint.BaseAddress);
                 var read = await _http.ReadBoundedAsync(
                     answer, AnswerMaximum, HetznerLimits.Timeout, ct);
@@ -116,7 +116,7 @@ internal sealed class HetznerSender
 
             // A known refusal is not unwrapped into an exception. What the
             // platform sent along is matched against known names only and
-            // never shown (HC11.4).
+            // never shown.
             var code = ReadErrorCode(text);
             // Classify gives null for a refusal it does not know. That refusal is thrown with only
             // SafeCode's form of the code.

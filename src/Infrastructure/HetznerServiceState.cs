@@ -6,8 +6,8 @@ using Renrelia.Hostpanel.Plugins.HetznerCloud.Infrastructure.Configuration;
 namespace Renrelia.Hostpanel.Plugins.HetznerCloud.Infrastructure;
 
 /// <summary>
-/// The room the plugin keeps for one service, in the plugin's own store
-/// (LD1.3). This class knows the storage's keys and values; nothing above
+/// The room the plugin keeps for one service, in the plugin's own store.
+/// This class knows the storage's keys and values; nothing above
 /// it knows where the bytes come from.
 /// </summary>
 internal sealed class HetznerServiceState : IHetznerServiceState

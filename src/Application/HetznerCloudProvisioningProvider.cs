@@ -69,7 +69,7 @@ public sealed class HetznerCloudProvisioningProvider : ProvisioningProviderBase,
     /// This is built from configuration on every call and never cached in a field.
     /// </summary>
     private HetznerSettings? ReadSettings()
-        => HetznerSettings.Read(GetConfig("location"), GetConfig("firewallId"), GetConfig("networkId"));
+        => HetznerSettings.Read(GetConfig(HetznerConfigKeys.Location), GetConfig(HetznerConfigKeys.FirewallId), GetConfig(HetznerConfigKeys.NetworkId));
 
     public Task<ValueResult<VirtualServerInstance, PanelRefusalReason>> CreateServerAsync(VirtualServerCreateContext context, CancellationToken ct)
     {

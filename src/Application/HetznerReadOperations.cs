@@ -143,7 +143,7 @@ internal sealed class HetznerReadOperations(TimeProvider time, IHetznerServiceSt
     {
         try
         {
-            HetznerResult<HetznerPage<HetznerServer>> listed = await api.ListServersAsync(1, ct);
+            HetznerResult<HetznerPage<HetznerServer>> listed = await api.ListServersAsync(HetznerPaging.FirstPage, ct);
             // Any failure other than AccessDenied is reported as CannotBeReached.
             return listed.Failure is null
                 ? PanelConnectionTestResult.Connected(null, listed.Value!.TotalEntries)
@@ -164,7 +164,7 @@ internal sealed class HetznerReadOperations(TimeProvider time, IHetznerServiceSt
     /// </summary>
     private static bool TryReadPage(string? cursor, out int page)
     {
-        page = 1;
+        page = HetznerPaging.FirstPage;
         // NumberStyles.None allows digits only. "12" gives page 12, while "0", "-1", "+3", " 2",
         // "1.0" and values past int.MaxValue are refused.
         return cursor is null

@@ -62,10 +62,10 @@ public sealed record HetznerSettings(
 
         // Each parse runs only for a non-blank option, and && stops at the first invalid one.
         // Backups takes true or false in any case, so "1" or "yes" is refused.
-        var valid = (!IsSet(options, "location", out var locationText) || TryLocation(locationText, out location))
-                    && (!IsSet(options, "firewallId", out var firewallText) || TryId(firewallText, out firewallId))
-                    && (!IsSet(options, "networkId", out var networkText) || TryId(networkText, out networkId))
-                    && (!IsSet(options, "backups", out var backupsText) || bool.TryParse(backupsText.Trim(), out backups));
+        var valid = (!IsSet(options, HetznerOptionKeys.Location, out var locationText) || TryLocation(locationText, out location))
+                    && (!IsSet(options, HetznerOptionKeys.FirewallId, out var firewallText) || TryId(firewallText, out firewallId))
+                    && (!IsSet(options, HetznerOptionKeys.NetworkId, out var networkText) || TryId(networkText, out networkId))
+                    && (!IsSet(options, HetznerOptionKeys.Backups, out var backupsText) || bool.TryParse(backupsText.Trim(), out backups));
 
         return valid
             ? new HetznerSettings(location, firewallId, networkId, backups)

@@ -37,29 +37,29 @@ internal sealed class HetznerActionWaiter
 
                 var code = HetznerErrors.SafeCode(current.Error?.Code);
                 var message = code is null ? "the action failed" : $"the action failed ({code})";
-                throw new HetznerApiException(HetznerApiProblem.ActionFailed, "get action", message);
+                throw new HetznerApiException(HetznerApiProblem.ActionFailed, HetznerOperations.GetAction, message);
             }
 
             // Allows 45 re-reads after that first check, so a timeout comes after at least 45
             // polling intervals.
-            if (attempt >= 45)
+            if (attempt >= HetznerPolling.MaxAttempts)
             {
                 throw new HetznerApiException(
-                    HetznerApiProblem.ActionTimedOut, "get action", "the action did not finish in time");
+                    HetznerApiProblem.ActionTimedOut, HetznerOperations.GetAction, "the action did not finish in time");
             }
 
             // The wait goes through the injected TimeProvider, and cancellation ends it with an
             // exception.
             await Task.Delay(HetznerPolling.Interval, _time, ct);
             var next = await _sender.SendAsync<HetznerCommandReplyWire>(
-                HetznerCall.Get("get action", HetznerPaths.Action(action.Id)), ct);
+                HetznerCall.Get(HetznerOperations.GetAction, HetznerPaths.Action(action.Id)), ct);
             if (next.Failure is not null)
             {
-                throw new HetznerApiException(HetznerApiProblem.Unexpected, "get action", "the action could not be read");
+                throw new HetznerApiException(HetznerApiProblem.Unexpected, HetznerOperations.GetAction, "the action could not be read");
             }
 
             current = next.Value!.Action ?? throw new HetznerApiException(
-                HetznerApiProblem.InvalidAnswer, "get action", "the answer holds no action");
+                HetznerApiProblem.InvalidAnswer, HetznerOperations.GetAction, "the answer holds no action");
             attempt++;
         }
     }

@@ -30,7 +30,7 @@ internal sealed class HetznerApiClient : IHetznerApi
 
     public async Task<HetznerResult<HetznerServer>> GetServerAsync(long id, CancellationToken ct)
     {
-        var call = HetznerCall.Get("get server", HetznerPaths.Server(id));
+        var call = HetznerCall.Get(HetznerOperations.GetServer, HetznerPaths.Server(id));
         var result = await _sender.SendAsync<HetznerServerEnvelopeWire>(call, ct);
         if (result.Failure is { } failure)
             return failure;
@@ -39,8 +39,8 @@ internal sealed class HetznerApiClient : IHetznerApi
 
     public async Task<HetznerResult<HetznerServer>> FindServerByNameAsync(string name, CancellationToken ct)
     {
-        var filter = new List<KeyValuePair<string, string>> { Pair("name", name) };
-        var call = HetznerCall.Get("find server", "servers", filter);
+        var filter = new List<KeyValuePair<string, string>> { Pair(HetznerQuery.Name, name) };
+        var call = HetznerCall.Get(HetznerOperations.FindServer, HetznerPaths.Servers, filter);
         var result = await _sender.SendAsync<HetznerServersWire>(call, ct);
         if (result.Failure is { } failure)
             return failure;
@@ -56,9 +56,9 @@ internal sealed class HetznerApiClient : IHetznerApi
     /// </summary>
     public async Task<HetznerResult<HetznerPage<HetznerServer>>> ListServersAsync(int page, CancellationToken ct)
     {
-        var target = "servers";
         // Sorting by id keeps page boundaries stable while servers are added between calls.
-        var call = HetznerCall.Get("list servers", target, [.. PageQuery(page), Pair("sort", "id:asc")]);
+        var call = HetznerCall.Get(HetznerOperations.ListServers, HetznerPaths.Servers,
+            [.. PageQuery(page), Pair(HetznerQuery.Sort, HetznerQuery.SortByIdAscending)]);
         var result = await _sender.SendAsync<HetznerServersWire>(call, ct);
         if (result.Failure is { } failure)
             return failure;
@@ -68,14 +68,14 @@ internal sealed class HetznerApiClient : IHetznerApi
     public Task<HetznerResult<IReadOnlyList<VirtualServerPlan>>> ListPlansAsync(
         string location, CancellationToken ct) =>
         ReadAllAsync<HetznerServerTypesWire, VirtualServerPlan>(
-            "list server types", "server_types", [],
+            HetznerOperations.ListPlans, HetznerPaths.ServerTypes, [],
             wire => wire.ToPlanPage(location), ct);
 
     public async Task<HetznerResult<VirtualServerPlan>> FindPlanAsync(
         string name, string location, CancellationToken ct) =>
         PickOne(
             await ReadAllAsync<HetznerServerTypesWire, VirtualServerPlan>(
-                "list server types", "server_types", [Pair("name", name)],
+                HetznerOperations.ListPlans, HetznerPaths.ServerTypes, [Pair(HetznerQuery.Name, name)],
                 wire => wire.ToPlanPage(location), ct),
             plan => plan.Name == name);
 
@@ -83,7 +83,7 @@ internal sealed class HetznerApiClient : IHetznerApi
     public async Task<HetznerResult<IReadOnlyList<VirtualServerImage>>> ListImagesAsync(CancellationToken ct)
     {
         var result = await ReadAllAsync<HetznerImagesWire, VirtualServerImage>(
-            "list images", "images", SystemImages(), wire => wire.ToImagePage(), ct);
+            HetznerOperations.ListImages, HetznerPaths.Images, SystemImages(), wire => wire.ToImagePage(), ct);
         if (result.Failure is { } failure)
             return failure;
         // Duplicate ids across pages are dropped, and the first one seen is kept.
@@ -93,10 +93,10 @@ internal sealed class HetznerApiClient : IHetznerApi
     public async Task<HetznerResult<VirtualServerImage>> FindImageAsync(string name, CancellationToken ct)
     {
         // A fresh list is built so the name filter is not added to the shared system-image filter.
-        var filter = new List<KeyValuePair<string, string>>(SystemImages()) { Pair("name", name) };
+        var filter = new List<KeyValuePair<string, string>>(SystemImages()) { Pair(HetznerQuery.Name, name) };
         return PickOne(
             await ReadAllAsync<HetznerImagesWire, VirtualServerImage>(
-                "list images", "images", filter, wire => wire.ToImagePage(), ct),
+                HetznerOperations.ListImages, HetznerPaths.Images, filter, wire => wire.ToImagePage(), ct),
             image => image.Id == name);
     }
 
@@ -111,7 +111,7 @@ internal sealed class HetznerApiClient : IHetznerApi
             Firewalls: server.Settings.FirewallId is { } firewallId ? [new HetznerFirewallWire(firewallId)] : null,
             Networks: server.Settings.NetworkId is { } networkId ? [networkId] : null);
 
-        var call = HetznerCall.Post("create server", "servers", wire);
+        var call = HetznerCall.Post(HetznerOperations.CreateServer, HetznerPaths.Servers, wire);
         var reply = await _sender.SendAsync<HetznerCommandReplyWire>(call, ct);
         if (reply.Failure is { } failure)
             return failure;
@@ -120,7 +120,7 @@ internal sealed class HetznerApiClient : IHetznerApi
         // acceptance, not after start-up.
         var created = reply.Value.Server.ToServer();
         // A reply without an action throws here, after the server may already exist.
-        await WaitForAsync("create server", reply.Value, ct); // legt den Server an
+        await WaitForAsync(HetznerOperations.CreateServer, reply.Value, ct); // legt den Server an
         // Follow-up actions are awaited one after another in reply order. A null list counts as
         // none.
         foreach (var action in reply.Value.NextActions ?? []) // bis dahin faehrt Hetzner ihn noch hoch
@@ -132,71 +132,71 @@ internal sealed class HetznerApiClient : IHetznerApi
     }
 
     public Task<HetznerResult> PowerOnAsync(long id, CancellationToken ct) =>
-        RunAsync(HetznerCall.Post("power on", HetznerPaths.ServerAction(id, "poweron")), ct);
+        RunAsync(HetznerCall.Post(HetznerOperations.PowerOn, HetznerPaths.ServerAction(id, HetznerPaths.PowerOn)), ct);
 
     public Task<HetznerResult> PowerOffAsync(long id, CancellationToken ct) =>
-        RunAsync(HetznerCall.Post("power off", HetznerPaths.ServerAction(id, "poweroff")), ct);
+        RunAsync(HetznerCall.Post(HetznerOperations.PowerOff, HetznerPaths.ServerAction(id, HetznerPaths.PowerOff)), ct);
 
     public Task<HetznerResult> RebootAsync(long id, CancellationToken ct) =>
-        RunAsync(HetznerCall.Post("reboot", HetznerPaths.ServerAction(id, "reboot")), ct);
+        RunAsync(HetznerCall.Post(HetznerOperations.Reboot, HetznerPaths.ServerAction(id, HetznerPaths.Reboot)), ct);
 
     public Task<HetznerResult> DeleteServerAsync(long id, CancellationToken ct) =>
-        RunAsync(HetznerCall.Delete("delete server", HetznerPaths.Server(id)), ct);
+        RunAsync(HetznerCall.Delete(HetznerOperations.DeleteServer, HetznerPaths.Server(id)), ct);
 
     public Task<HetznerResult> ChangePlanAsync(long id, string planName, CancellationToken ct)
     {
-        var path = HetznerPaths.ServerAction(id, "change_type");
+        var path = HetznerPaths.ServerAction(id, HetznerPaths.ChangeType);
         // The disk is changed along with the server type.
         var wire = new HetznerChangeTypeWire(planName, UpgradeDisk: true);
-        return RunAsync(HetznerCall.Post("change server type", path, wire), ct);
+        return RunAsync(HetznerCall.Post(HetznerOperations.ChangePlan, path, wire), ct);
     }
 
     public Task<HetznerResult<HetznerRootPassword>> RebuildAsync(long id, string imageName, CancellationToken ct)
     {
-        var path = HetznerPaths.ServerAction(id, "rebuild");
-        var call = HetznerCall.Post("rebuild", path, new HetznerRebuildWire(imageName));
+        var path = HetznerPaths.ServerAction(id, HetznerPaths.Rebuild);
+        var call = HetznerCall.Post(HetznerOperations.Rebuild, path, new HetznerRebuildWire(imageName));
         return RunForPasswordAsync(call, ct);
     }
 
     public Task<HetznerResult<HetznerRootPassword>> ResetPasswordAsync(long id, CancellationToken ct)
     {
-        var path = HetznerPaths.ServerAction(id, "reset_password");
-        return RunForPasswordAsync(HetznerCall.Post("reset password", path), ct);
+        var path = HetznerPaths.ServerAction(id, HetznerPaths.ResetPassword);
+        return RunForPasswordAsync(HetznerCall.Post(HetznerOperations.ResetPassword, path), ct);
     }
 
     // Nur Snapshots des Dienstes, ueber dessen Label.
     public Task<HetznerResult<IReadOnlyList<HetznerSnapshot>>> ListSnapshotsAsync(int serviceId, CancellationToken ct)
     {
         // Invariant culture keeps the id in plain digits whatever the thread culture is.
-        var selector = "hostpanel-service=" + serviceId.ToString(CultureInfo.InvariantCulture);
+        var selector = HetznerLabels.ServiceKey + "=" + serviceId.ToString(CultureInfo.InvariantCulture);
         return ReadAllAsync<HetznerImagesWire, HetznerSnapshot>(
-            "list snapshots", "images",
-            [Pair("type", "snapshot"), Pair("label_selector", selector)],
+            HetznerOperations.ListSnapshots, HetznerPaths.Images,
+            [Pair(HetznerQuery.Type, HetznerQuery.TypeSnapshot), Pair(HetznerQuery.LabelSelector, selector)],
             wire => wire.ToSnapshotPage(), ct);
     }
 
     public async Task<HetznerResult> CreateSnapshotAsync(
         long serverId, string name, int serviceId, CancellationToken ct)
     {
-        var path = HetznerPaths.ServerAction(serverId, "create_image");
+        var path = HetznerPaths.ServerAction(serverId, HetznerPaths.CreateImage);
         var wire = new HetznerCreateImageWire("snapshot", name, HetznerLabels.ForService(serviceId));
         var reply = await _sender.SendAsync<HetznerCommandReplyWire>(
-            HetznerCall.Post("create snapshot", path, wire), ct);
+            HetznerCall.Post(HetznerOperations.CreateSnapshot, path, wire), ct);
         // Only acceptance is checked. The snapshot action is not awaited, so the image may still
         // be in progress when this returns.
         return reply.Failure is { } failure ? failure : HetznerResult.Accept();
     }
 
     public Task<HetznerResult> DeleteSnapshotAsync(long imageId, CancellationToken ct) =>
-        _sender.SendWithoutAnswerAsync(HetznerCall.Delete("delete snapshot", HetznerPaths.Image(imageId)), ct);
+        _sender.SendWithoutAnswerAsync(HetznerCall.Delete(HetznerOperations.DeleteSnapshot, HetznerPaths.Image(imageId)), ct);
 
     public Task<HetznerResult> EnableBackupAsync(long id, CancellationToken ct) =>
-        RunAsync(HetznerCall.Post("enable backup", HetznerPaths.ServerAction(id, "enable_backup")), ct);
+        RunAsync(HetznerCall.Post(HetznerOperations.EnableBackup, HetznerPaths.ServerAction(id, HetznerPaths.EnableBackup)), ct);
 
     public async Task<HetznerResult<HetznerConsole>> RequestConsoleAsync(long id, CancellationToken ct)
     {
-        var path = HetznerPaths.ServerAction(id, "request_console");
-        var result = await _sender.SendAsync<HetznerCommandReplyWire>(HetznerCall.Post("request console", path), ct);
+        var path = HetznerPaths.ServerAction(id, HetznerPaths.RequestConsole);
+        var result = await _sender.SendAsync<HetznerCommandReplyWire>(HetznerCall.Post(HetznerOperations.RequestConsole, path), ct);
         // The console action is not awaited, and the console data is taken from the first reply.
         return result.Failure is { } failure
             ? (HetznerResult<HetznerConsole>)failure
@@ -210,11 +210,11 @@ internal sealed class HetznerApiClient : IHetznerApi
         var now = _time.GetUtcNow();
         var window = new[]
         {
-            Pair("type", "cpu"),
-            Pair("start", IsoTime(now - HetznerPolling.MetricsWindow)),
-            Pair("end", IsoTime(now)),
+            Pair(HetznerQuery.Type, HetznerQuery.TypeCpu),
+            Pair(HetznerQuery.Start, IsoTime(now - HetznerPolling.MetricsWindow)),
+            Pair(HetznerQuery.End, IsoTime(now)),
         };
-        var call = HetznerCall.Get("read metrics", HetznerPaths.ServerMetrics(id), window);
+        var call = HetznerCall.Get(HetznerOperations.ReadMetrics, HetznerPaths.ServerMetrics(id), window);
         try
         {
             var result = await _sender.SendAsync<HetznerMetricsReplyWire>(call, ct);
@@ -241,14 +241,14 @@ internal sealed class HetznerApiClient : IHetznerApi
     /// </summary>
     private static List<KeyValuePair<string, string>> PageQuery(int page) =>
     [
-        Pair("page", page.ToString(CultureInfo.InvariantCulture)),
-        Pair("per_page", 50.ToString(CultureInfo.InvariantCulture)),
+        Pair(HetznerQuery.Page, page.ToString(CultureInfo.InvariantCulture)),
+        Pair(HetznerQuery.PerPage, HetznerPaging.PageSize.ToString(CultureInfo.InvariantCulture)),
     ];
 
     private static List<KeyValuePair<string, string>> SystemImages() =>
     [
-        Pair("type", "system"),
-        Pair("status", "available"),
+        Pair(HetznerQuery.Type, HetznerQuery.TypeSystem),
+        Pair(HetznerQuery.Status, HetznerQuery.StatusAvailable),
     ];
 
     private static HetznerResult<T> PickOne<T>(
@@ -273,7 +273,7 @@ internal sealed class HetznerApiClient : IHetznerApi
         var items = new List<TItem>();
         // Pages are followed by the NextPage the answer names, not by counting up, so gaps in
         // numbering are taken as given.
-        for (var page = 1; ;)
+        for (var page = HetznerPaging.FirstPage; ;)
         {
             var call = HetznerCall.Get(operation, path, [.. filter, .. PageQuery(page)]);
             var result = await _sender.SendAsync<TWire>(call, ct);
@@ -286,7 +286,7 @@ internal sealed class HetznerApiClient : IHetznerApi
             // Both exits throw instead of returning a failure. A next page that is not past the
             // current one would loop forever. The page cap also bounds one listing: 200 pages of
             // 50 items is 10,000 items at most.
-            if (next <= page || page >= 200)
+            if (next <= page || page >= HetznerPaging.MaxPages)
                 throw new HetznerApiException(HetznerApiProblem.InvalidAnswer, operation, "the list does not end");
             page = next;
         }

@@ -24,11 +24,6 @@ internal sealed class HetznerSender
 {
     private const string JsonMediaType = "application/json";
 
-    /// <summary>
-    /// Caps the body read below at 4 × 1024 × 1024 = 4,194,304 bytes.
-    /// </summary>
-    private const int AnswerMaximum = 4 * 1024 * 1024;
-
     private static readonly JsonSerializerOptions Json = new();
 
     private readonly HttpClient _client;
@@ -99,7 +94,7 @@ internal sealed class HetznerSender
                 // The answer must come from exactly the API's own address.
                 PluginHttp.EnsureFinalHost(answer, _endpoint.BaseAddress);
                 var read = await _http.ReadBoundedAsync(
-                    answer, AnswerMaximum, HetznerLimits.Timeout, ct);
+                    answer, HetznerLimits.MaxResponseBytes, HetznerLimits.Timeout, ct);
                 text = Encoding.UTF8.GetString(read);
             }
             catch (PluginHttpException e)

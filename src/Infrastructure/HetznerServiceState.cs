@@ -26,7 +26,7 @@ internal sealed class HetznerServiceState : IHetznerServiceState
     {
         if (suspended)
         {
-            await _store.SetAsync(HetznerStoreKeys.Suspended(serviceId), "1", ct);
+            await _store.SetAsync(HetznerStoreKeys.Suspended(serviceId), HetznerStoreKeys.Marked, ct);
         }
         else
         {
@@ -37,8 +37,8 @@ internal sealed class HetznerServiceState : IHetznerServiceState
     public async Task<HetznerPlanChangeMark> PlanChangeOfAsync(int serviceId, CancellationToken ct) =>
         await _store.GetAsync(HetznerStoreKeys.PlanChange(serviceId), ct) switch
         {
-            "was-running" => HetznerPlanChangeMark.WasRunning,
-            "was-off" => HetznerPlanChangeMark.WasOff,
+            HetznerStoreKeys.PlanChangeWasRunning => HetznerPlanChangeMark.WasRunning,
+            HetznerStoreKeys.PlanChangeWasOff => HetznerPlanChangeMark.WasOff,
             _ => HetznerPlanChangeMark.None,
         };
 

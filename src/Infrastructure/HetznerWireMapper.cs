@@ -3,6 +3,7 @@ using System.Text.Json;
 using Renrelia.Hostpanel.Plugins.HetznerCloud.Domain;
 using Renrelia.Hostpanel.Plugins.HetznerCloud.Domain.Enums;
 using Renrelia.Hostpanel.Plugins.HetznerCloud.Domain.Exceptions;
+using Renrelia.Hostpanel.Plugins.HetznerCloud.Infrastructure.Configuration;
 using Renrelia.Hostpanel.Plugins.HetznerCloud.Infrastructure.Dtos;
 using Hostpanel.Sdk.Plugins.VirtualServers;
 
@@ -116,7 +117,7 @@ internal static class HetznerWireMapper
     public static HetznerReadings ToReadings(this HetznerMetricsReplyWire wire)
     {
         // The newest sample is the last one Hetzner returns; Its value is a number written as text.
-        var samples = wire.Metrics?.TimeSeries?.GetValueOrDefault("cpu")?.Values;
+        var samples = wire.Metrics?.TimeSeries?.GetValueOrDefault(HetznerSeries.Cpu)?.Values;
         // Only the last sample is read; An empty series or a malformed last sample gives a null
         // CPU reading, with no fallback to earlier samples.
         var cpu = samples is { Count: > 0 } ? SampleOf(samples[^1]) : (double?)null;

@@ -54,12 +54,12 @@ internal sealed class HetznerLifecycleOperations
             return Refused(PanelRefusalReason.ConfigurationInvalid);
         }
 
-        HetznerResult<HetznerServer?> found = await api.FindServerByNameAsync(context.Name, ct);
+        HetznerResult<HetznerServer> found = await api.FindServerByNameAsync(context.Name, ct);
         // A successful lookup is taken to mean a server with this name exists. Only NotFound lets
         // the order go ahead.
         if (found.Failure is not { } failure)
         {
-            return await EarlierAttemptAsync(api, found.Value!, context.Service.ServiceId, settings, ct);
+            return await EarlierAttemptAsync(api, found.Value, context.Service.ServiceId, settings, ct);
         }
 
         if (failure is not HetznerFailure.NotFound)
@@ -90,7 +90,7 @@ internal sealed class HetznerLifecycleOperations
 
         _logger.LogInformation(
             "Hetzner Cloud server created for service {ServiceId}.", context.Service.ServiceId);
-        HetznerServer server = created.Value!.Server;
+        HetznerServer server = created.Value.Server;
         // A failed backup switch throws even though the server now exists. A retry finds it by
         // name, and EarlierAttemptAsync switches backups on again.
         await EnsureBackupsAsync(api, server, settings, ct);
@@ -131,13 +131,13 @@ internal sealed class HetznerLifecycleOperations
     public async Task<ValueResult<VirtualServerRootPassword, PanelRefusalReason>> RebuildAsync(
         IHetznerApi api, VirtualServerRebuildContext context, CancellationToken ct)
     {
-        HetznerResult<HetznerServer?> loaded = await HetznerServerAccess.LoadAsync(api, context.Service, ct);
+        HetznerResult<HetznerServer> loaded = await HetznerServerAccess.LoadAsync(api, context.Service, ct);
         if (loaded.Failure is { } failure)
         {
             return HetznerServerAccess.ValueFor<VirtualServerRootPassword>(failure);
         }
 
-        HetznerServer server = loaded.Value!;
+        HetznerServer server = loaded.Value;
         // The server is loaded first, so a missing server is reported before a suspension.
         if (await _state.IsSuspendedAsync(context.Service.ServiceId, ct))
         {
@@ -163,7 +163,7 @@ internal sealed class HetznerLifecycleOperations
 
         _logger.LogInformation("Hetzner Cloud server of service {ServiceId} rebuilt.", context.Service.ServiceId);
         return ValueResult<VirtualServerRootPassword, PanelRefusalReason>.Done(
-            new VirtualServerRootPassword(rebuilt.Value!.Value));
+            new VirtualServerRootPassword(rebuilt.Value.Value));
     }
 
     /// <summary>
@@ -173,13 +173,13 @@ internal sealed class HetznerLifecycleOperations
     public async Task<PanelActionResult> ChangePlanAsync(
         IHetznerApi api, PanelChangePackageContext context, CancellationToken ct)
     {
-        HetznerResult<HetznerServer?> loaded = await HetznerServerAccess.LoadAsync(api, context.Service, ct);
+        HetznerResult<HetznerServer> loaded = await HetznerServerAccess.LoadAsync(api, context.Service, ct);
         if (loaded.Failure is { } failure)
         {
             return HetznerServerAccess.ActionFor(failure);
         }
 
-        HetznerServer server = loaded.Value!;
+        HetznerServer server = loaded.Value;
         if (await _state.IsSuspendedAsync(context.Service.ServiceId, ct))
         {
             return HetznerServerAccess.AccessDenied();
@@ -196,7 +196,7 @@ internal sealed class HetznerLifecycleOperations
         }
 
         // No location is passed here, unlike the lookup on create.
-        HetznerResult<VirtualServerPlan?> plan = await api.FindPlanAsync(context.Package.Name, null, ct);
+        HetznerResult<VirtualServerPlan> plan = await api.FindPlanAsync(context.Package.Name, null, ct);
         if (plan.Failure is { } planFailure)
         {
             return planFailure is HetznerFailure.NotFound
@@ -206,7 +206,7 @@ internal sealed class HetznerLifecycleOperations
 
         // Shrinking is refused only when both disk sizes are known. For example, a server with 80
         // GB is refused a plan with 40 GB. If either size is null, the check is skipped.
-        if (plan.Value!.DiskBytes is { } newDisk
+        if (plan.Value.DiskBytes is { } newDisk
             && server.DiskBytes is { } currentDisk
             && newDisk < currentDisk)
         {
@@ -291,11 +291,11 @@ internal sealed class HetznerLifecycleOperations
             return Refused(HetznerServerAccess.ToRefusal(failure));
         }
 
-        HetznerResult<HetznerServer?> earlier = await api.FindServerByNameAsync(context.Name, ct);
+        HetznerResult<HetznerServer> earlier = await api.FindServerByNameAsync(context.Name, ct);
         // Any failure of this second lookup, NotFound included, is refused as a hostname problem.
         return earlier.Failure is not null
             ? Refused(PanelRefusalReason.HostnameInvalid)
-            : await EarlierAttemptAsync(api, earlier.Value!, context.Service.ServiceId, settings, ct);
+            : await EarlierAttemptAsync(api, earlier.Value, context.Service.ServiceId, settings, ct);
     }
 
     private static async Task EnsureBackupsAsync(
@@ -373,13 +373,13 @@ internal sealed class HetznerLifecycleOperations
     public async Task<ValueResult<VirtualServerRootPassword, PanelRefusalReason>> ResetRootPasswordAsync(
         IHetznerApi api, PanelChangePasswordContext context, CancellationToken ct)
     {
-        HetznerResult<HetznerServer?> loaded = await HetznerServerAccess.LoadAsync(api, context.Service, ct);
+        HetznerResult<HetznerServer> loaded = await HetznerServerAccess.LoadAsync(api, context.Service, ct);
         if (loaded.Failure is { } loadFailure)
         {
             return HetznerServerAccess.ValueFor<VirtualServerRootPassword>(loadFailure);
         }
 
-        HetznerServer server = loaded.Value!;
+        HetznerServer server = loaded.Value;
         if (await _state.IsSuspendedAsync(context.Service.ServiceId, ct))
         {
             return HetznerServerAccess.AccessDenied<VirtualServerRootPassword>();
@@ -403,6 +403,6 @@ internal sealed class HetznerLifecycleOperations
             "Hetzner Cloud root password of service {ServiceId} reset.", context.Service.ServiceId);
         // The new password is handed back here and not kept by this class.
         return ValueResult<VirtualServerRootPassword, PanelRefusalReason>.Done(
-            new VirtualServerRootPassword(reset.Value!.Value));
+            new VirtualServerRootPassword(reset.Value.Value));
     }
 }

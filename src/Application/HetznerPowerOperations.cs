@@ -1,5 +1,6 @@
 namespace Renrelia.Hostpanel.Plugins.HetznerCloud.Application;
 
+using global::Hostpanel.Sdk.Plugins.Enums;
 using global::Hostpanel.Sdk.Plugins.Provisioning;
 using Renrelia.Hostpanel.Plugins.HetznerCloud.Application.Interfaces;
 using Renrelia.Hostpanel.Plugins.HetznerCloud.Domain;
@@ -26,7 +27,7 @@ internal sealed class HetznerPowerOperations(ILogger logger, IHetznerServiceStat
             return HetznerServerAccess.ActionFor(failure);
         }
 
-        HetznerServer server = loaded.Value!;
+        HetznerServer server = loaded.Value;
         if (await state.IsSuspendedAsync(service.ServiceId, ct))
         {
             return HetznerServerAccess.AccessDenied();
@@ -60,7 +61,7 @@ internal sealed class HetznerPowerOperations(ILogger logger, IHetznerServiceStat
             return HetznerServerAccess.ActionFor(failure);
         }
 
-        HetznerServer server = loaded.Value!;
+        HetznerServer server = loaded.Value;
         if (server.Status == HetznerServerStatus.Off)
         {
             return PanelActionResult.AlreadyDone();
@@ -84,7 +85,7 @@ internal sealed class HetznerPowerOperations(ILogger logger, IHetznerServiceStat
             return HetznerServerAccess.ActionFor(failure);
         }
 
-        HetznerServer server = loaded.Value!;
+        HetznerServer server = loaded.Value;
         if (await state.IsSuspendedAsync(service.ServiceId, ct))
         {
             return HetznerServerAccess.AccessDenied();
@@ -95,7 +96,7 @@ internal sealed class HetznerPowerOperations(ILogger logger, IHetznerServiceStat
         // Stop.
         if (server.Status == HetznerServerStatus.Off)
         {
-            return PanelActionResult.Refused(global::Hostpanel.Sdk.Plugins.Enums.PanelRefusalReason.ServerMustBeRunning);
+            return PanelActionResult.Refused(PanelRefusalReason.ServerMustBeRunning);
         }
 
         HetznerResult power = await api.RebootAsync(server.Id, ct);
@@ -115,7 +116,7 @@ internal sealed class HetznerPowerOperations(ILogger logger, IHetznerServiceStat
             return HetznerServerAccess.ActionFor(failure);
         }
 
-        HetznerServer server = loaded.Value!;
+        HetznerServer server = loaded.Value;
         HetznerServerAccess.RequireSettled(server);
         // This becomes true if either the flag or the power state had to change. AlreadyDone is
         // returned only when both were already in place.

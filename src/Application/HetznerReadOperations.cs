@@ -32,7 +32,7 @@ internal sealed class HetznerReadOperations(TimeProvider time, IHetznerServiceSt
             return HetznerServerAccess.ValueFor<VirtualServerUsage>(failure);
         }
 
-        HetznerServer server = loaded.Value!;
+        HetznerServer server = loaded.Value;
         bool suspended = await state.IsSuspendedAsync(service.ServiceId, ct);
         HetznerReadings readings = new HetznerReadings(null);
         // Readings are fetched only for a running, unsuspended server. A failed fetch keeps the
@@ -40,7 +40,7 @@ internal sealed class HetznerReadOperations(TimeProvider time, IHetznerServiceSt
         if (!suspended && server.Status == HetznerServerStatus.Running)
         {
             HetznerResult<HetznerReadings> fresh = await api.ReadReadingsAsync(server.Id, ct);
-            readings = fresh.Failure is null ? fresh.Value! : readings;
+            readings = fresh.Failure is null ? fresh.Value : readings;
         }
 
         return ValueResult<VirtualServerUsage, PanelRefusalReason>.Done(new VirtualServerUsage(
@@ -66,7 +66,7 @@ internal sealed class HetznerReadOperations(TimeProvider time, IHetznerServiceSt
             return HetznerServerAccess.ValueFor<VirtualServerConsole>(loadFailure);
         }
 
-        HetznerServer server = loaded.Value!;
+        HetznerServer server = loaded.Value;
         if (await state.IsSuspendedAsync(service.ServiceId, ct))
         {
             return HetznerServerAccess.AccessDenied<VirtualServerConsole>();
@@ -80,7 +80,7 @@ internal sealed class HetznerReadOperations(TimeProvider time, IHetznerServiceSt
 
         // The expiry is counted from when the reply arrives here, plus HetznerConsole.Lifetime.
         return ValueResult<VirtualServerConsole, PanelRefusalReason>.Done(new VirtualServerConsole(
-            console.Value!.Url,
+            console.Value.Url,
             time.GetUtcNow() + HetznerConsole.Lifetime));
     }
 
@@ -91,7 +91,7 @@ internal sealed class HetznerReadOperations(TimeProvider time, IHetznerServiceSt
         HetznerResult<IReadOnlyList<VirtualServerImage>> result = await api.ListImagesAsync(ct);
         return result.Failure is { } failure
             ? ValueResult<IReadOnlyList<VirtualServerImage>, PanelRefusalReason>.Refused(HetznerServerAccess.ToRefusal(failure))
-            : ValueResult<IReadOnlyList<VirtualServerImage>, PanelRefusalReason>.Done(result.Value!);
+            : ValueResult<IReadOnlyList<VirtualServerImage>, PanelRefusalReason>.Done(result.Value);
     }
 
     public async Task<ValueResult<IReadOnlyList<VirtualServerPlan>, PanelRefusalReason>> ListPlansAsync(
@@ -102,7 +102,7 @@ internal sealed class HetznerReadOperations(TimeProvider time, IHetznerServiceSt
         HetznerResult<IReadOnlyList<VirtualServerPlan>> result = await api.ListPlansAsync(location, ct);
         return result.Failure is { } failure
             ? ValueResult<IReadOnlyList<VirtualServerPlan>, PanelRefusalReason>.Refused(HetznerServerAccess.ToRefusal(failure))
-            : ValueResult<IReadOnlyList<VirtualServerPlan>, PanelRefusalReason>.Done(result.Value!);
+            : ValueResult<IReadOnlyList<VirtualServerPlan>, PanelRefusalReason>.Done(result.Value);
     }
 
     public async Task<PanelAccountListResult> ListServersAsync(IHetznerApi api, string? cursor, CancellationToken ct)
@@ -120,7 +120,7 @@ internal sealed class HetznerReadOperations(TimeProvider time, IHetznerServiceSt
         }
 
         List<PanelAccount> accounts = [];
-        foreach (HetznerServer server in listed.Value!.Items)
+        foreach (HetznerServer server in listed.Value.Items)
         {
             // A server whose labels carry no service id is listed as Active. Each server listed
             // costs one suspension-state lookup.
@@ -146,7 +146,7 @@ internal sealed class HetznerReadOperations(TimeProvider time, IHetznerServiceSt
             HetznerResult<HetznerPage<HetznerServer>> listed = await api.ListServersAsync(HetznerPaging.FirstPage, ct);
             // Any failure other than AccessDenied is reported as CannotBeReached.
             return listed.Failure is null
-                ? PanelConnectionTestResult.Connected(null, listed.Value!.TotalEntries)
+                ? PanelConnectionTestResult.Connected(null, listed.Value.TotalEntries)
                 : PanelConnectionTestResult.Failed(listed.Failure == HetznerFailure.AccessDenied
                     ? PanelConnectionOutcome.AccessDenied
                     : PanelConnectionOutcome.CannotBeReached);

@@ -58,7 +58,7 @@ internal sealed class HetznerActionWaiter
                 throw new HetznerApiException(HetznerApiProblem.Unexpected, HetznerOperations.GetAction, "the action could not be read");
             }
 
-            current = next.Value!.Action ?? throw new HetznerApiException(
+            current = next.Value.Action ?? throw new HetznerApiException(
                 HetznerApiProblem.InvalidAnswer, HetznerOperations.GetAction, "the answer holds no action");
             attempt++;
         }

@@ -199,7 +199,7 @@ internal sealed class HetznerApiClient : IHetznerApi
         var result = await _sender.SendAsync<HetznerCommandReplyWire>(HetznerCall.Post(HetznerOperations.RequestConsole, path), ct);
         // The console action is not awaited, and the console data is taken from the first reply.
         return result.Failure is { } failure
-            ? (HetznerResult<HetznerConsole>)failure
+            ? failure
             : result.Value.ToConsole();
     }
 

@@ -120,7 +120,7 @@ internal static class HetznerWireMapper
         var samples = wire.Metrics?.TimeSeries?.GetValueOrDefault(HetznerSeries.Cpu)?.Values;
         // Only the last sample is read; An empty series or a malformed last sample gives a null
         // CPU reading, with no fallback to earlier samples.
-        var cpu = samples is { Count: > 0 } ? SampleOf(samples[^1]) : (double?)null;
+        var cpu = samples is { Count: > 0 } ? SampleOf(samples[^1]) : null;
         return HetznerReadings.FromCpu(cpu);
     }
 

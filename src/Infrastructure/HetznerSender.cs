@@ -31,9 +31,9 @@ internal sealed class HetznerSender
     private readonly HetznerEndpoint _endpoint;
     private readonly ILogger _logger;
 
-    public HetznerSender(HttpClient http, HetznerEndpoint endpoint, TimeProvider time, ILogger logger)
+    public HetznerSender(HttpClient client, HetznerEndpoint endpoint, TimeProvider time, ILogger logger)
     {
-        _client = http;
+        _client = client;
         _http = new PluginHttp(time);
         _endpoint = endpoint;
         _logger = logger;

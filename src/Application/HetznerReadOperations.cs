@@ -168,7 +168,7 @@ internal sealed class HetznerReadOperations(TimeProvider time, IHetznerServiceSt
         // NumberStyles.None allows digits only. "12" gives page 12, while "0", "-1", "+3", " 2",
         // "1.0" and values past int.MaxValue are refused.
         return cursor is null
-            || (int.TryParse(cursor, NumberStyles.None, CultureInfo.InvariantCulture, out page) && page >= 1);
+            || (int.TryParse(cursor, NumberStyles.None, CultureInfo.InvariantCulture, out page) && page >= HetznerPaging.FirstPage);
     }
 
     private async Task<bool> IsSuspendedAsync(HetznerServer server, CancellationToken ct)
